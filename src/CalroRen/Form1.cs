@@ -1,0 +1,354 @@
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Data;
+using System.Windows.Forms;
+using System.Collections;
+using System.IO;
+using System.IO.Ports;
+
+namespace CalroRen
+{
+    public partial class Form1 : System.Windows.Forms.Form
+    {
+        public Form1()
+        {
+            InitializeComponent();
+        }
+
+        private void selectFileBtn_Click(object sender, EventArgs e)
+        {
+            if (selectFileDialog.ShowDialog() == DialogResult.OK)
+            {
+                fileName.Text = selectFileDialog.FileName;
+            }
+        }
+
+        void RefreshExecutableBox()
+        {
+            if (fileName.Text != "" && AvailablePorts.SelectedIndices.Count > 0 && (baudRate1.Checked || baudRate2.Checked || baudRate3.Checked))
+            {
+                exeBox.Enabled = true;
+            }
+            else
+            {
+                exeBox.Enabled = false;
+            }
+        }
+
+        void Form1_DragDrop(object sender, DragEventArgs e)
+        {
+            string[] files = null;
+            string file = null;
+            Exception ex = null;
+
+            try
+            {
+                // Obtain the filename from the drag and drop operation 
+                files = (string[])(e.Data.GetData(DataFormats.FileDrop));
+                file = files.GetValue(0).ToString();
+
+                // Check to make sure correct file type is being dropped  
+                if (Path.GetExtension(file) == ".s19")
+                {
+                    fileName.Text = file;
+                }
+                Activate();
+            }
+            catch (Exception ex1)
+            {
+                ex = ex1;
+                System.Windows.Forms.MessageBox.Show("Errore trascinamento: " + ex.Message, "Errore", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        void Form1_Load(object sender, EventArgs e)
+        {
+            connectionPortRefresher_Tick(this, null);
+            ExecutingFlag = false;
+            buffer = Queue.Synchronized(new Queue());
+        }
+
+        private void AvailablePorts_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (AvailablePorts.SelectedItems.Count > 0)
+            {
+                SerialPortComm.PortName = AvailablePorts.SelectedItems[0].ToString();
+            }
+            RefreshExecutableBox();
+        }
+
+        private void fileName_TextChanged(object sender, EventArgs e)
+        {
+            RefreshExecutableBox();
+        }
+
+        private void baudRate1_CheckedChanged(object sender, EventArgs e)
+        {
+            if (baudRate1.Checked == true)
+            {
+                SerialPortComm.BaudRate = 9600;
+                RefreshExecutableBox();
+            }
+        }
+
+        private void baudRate2_CheckedChanged(object sender, EventArgs e)
+        {
+            if (baudRate2.Checked == true)
+            {
+                SerialPortComm.BaudRate = 115200;
+                RefreshExecutableBox();
+            }
+        }
+
+        private void baudRate3_CheckedChanged(object sender, EventArgs e)
+        {
+            if (baudRate3.Checked == true)
+            {
+                SerialPortComm.BaudRate = 19200;
+                RefreshExecutableBox();
+            }
+        }
+
+        void byte_received(byte chr)
+        {
+            byte[] expected_buffer_tmp = expected_buffer;
+            if (expected_buffer_tmp != null)
+            {
+                int expected_buffer_idx_tmp = expected_buffer_idx;
+                if (expected_buffer_idx_tmp == 0 && expected_buffer_tmp.Length > 1)
+                {
+                    if (chr == expected_buffer_tmp[0])
+                    {
+                        expected_buffer_idx = 1;
+                    }
+                    else if (chr == expected_buffer_tmp[1])
+                    {
+                        expected_buffer_idx = 2;
+                    }
+                    else
+                    {
+                        expected_buffer_idx = 0;
+                    }
+                }
+                else if (expected_buffer_idx_tmp < expected_buffer_tmp.Length)
+                {
+                    if (expected_buffer_tmp[expected_buffer_idx_tmp] == chr)
+                    {
+                        expected_buffer_idx = expected_buffer_idx_tmp + 1;
+                    }
+                    else
+                    {
+                        expected_buffer_idx = 0;
+                    }
+                }
+                else if (enableStoring)
+                {
+                    buffer.Enqueue(chr);
+                }
+            }
+        }
+
+        bool SerialPortWriteByteArray(byte[] data)
+        {
+            try
+            {
+                SerialPortCommTmp.Write(data, 0, data.Length);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.Forms.MessageBox.Show("Errore di trasmissione dati: " + ex.Message, "Errore", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
+            }
+            return true;
+        }
+
+        bool AttesaConTimeout(uint bytes_num, double timeout_length)
+        {
+            DateTime tempo1 = DateTime.Now;
+            uint count_old = (uint)buffer.Count;
+            uint count = (uint)buffer.Count;
+            if (count < bytes_num)
+            {
+                while (true)
+                {
+                    if (count > count_old)
+                    {
+                        count_old = count;
+                        tempo1 = DateTime.Now;
+                    }
+                    double timeCheck = (DateTime.Now - tempo1).TotalSeconds;
+                    if (timeCheck > timeout_length || !ExecutingFlag)
+                    {
+                        break;
+                    }
+                    int i = (int)(timeout_length - timeCheck);
+                    StatusLabel.Text = ("Attesa centralina in corso: " + i.ToString() + " secondi");
+                    count = (uint)buffer.Count;
+                    if (count >= bytes_num)
+                    {
+                        return true;
+                    }
+                }
+                expected_buffer = null;
+                expected_buffer_idx = 0;
+                enableStoring = false;
+                if (buffer.Count != 0)
+                {
+                    buffer.Clear();
+                }
+                return false;
+            }
+            return true;
+        }
+
+        bool SendAndExpect(byte[] dataToSend, byte[] dataToExpect, bool store)
+        {
+            uint tT;
+            DateTime timeOfComparison;
+            tT = 0u;
+            expected_buffer = dataToExpect;
+            enableStoring = store;
+            while (true)
+            {
+                expected_buffer_idx = 0;
+                if (!SerialPortWriteByteArray(dataToSend))
+                {
+                    expected_buffer = null;
+                    enableStoring = false;
+                    return false;
+                }
+                timeOfComparison = DateTime.Now;
+                bool received = expected_buffer_idx >= expected_buffer.Length;
+                while (!received)
+                {
+                    var duration = (DateTime.Now - timeOfComparison).TotalSeconds;
+                    if (duration > 1.0 || !ExecutingFlag)
+                    {
+                        break;
+                    }
+                    received = expected_buffer_idx >= expected_buffer.Length;
+                }
+                if (received)
+                {
+                    if (!store)
+                    {
+                        expected_buffer = null;
+                        expected_buffer_idx = 0;
+                    }
+                    return true;
+                }
+                tT++;
+                if (tT >= 20)
+                {
+                    break;
+                }
+            }
+            expected_buffer = null;
+            expected_buffer_idx = 0;
+            enableStoring = false;
+            if (ExecutingFlag)
+            {
+                System.Windows.Forms.MessageBox.Show("Errore di comunicazione: eccesso numero massimo di tentativi", "Errore", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            else
+            {
+                System.Windows.Forms.MessageBox.Show("Interrotto!", "Errore", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            return false;
+        }
+
+        void SerialPortComm_DataReceived(object sender, SerialDataReceivedEventArgs e)
+        {
+            if (SerialPortCommTmp.BytesToRead > 0)
+            {
+                while (SerialPortCommTmp.BytesToRead > 0)
+                {
+                    byte_received((byte)SerialPortCommTmp.ReadByte());
+                }
+            }
+        }
+
+        int xcharToInt(sbyte xchar)
+        {
+            if ((byte)(xchar - 48) <= 9)
+            {
+                return xchar - 48;
+            }
+            if ((byte)(xchar - 65) <= 5)
+            {
+                return xchar - 55;
+            }
+            if ((byte)(xchar - 97) <= 5)
+            {
+                return xchar - 87;
+            }
+            throw new ArgumentException("Codifica carattere esadecimale: carattere non corrispondente alla codifica esadecimale.");
+        }
+
+        unsafe uint xvalueToInt(sbyte* xvalue, ushort len)
+        {
+            if (xvalue != (void*)null && len != 0)
+            {
+                int i = 0;
+                int len2 = (ushort)len;
+                uint result = 0u;
+                if (i < len2)
+                {
+                    int num2 = len2 * 4 - 4;
+                    do
+                    {
+                        result |= (uint)(xcharToInt(*(sbyte*)(i + xvalue)) << num2);
+                        i++;
+                        num2 = num2 - 4;
+                    }
+                    while (i < len2);
+                }
+                return result;
+            }
+            throw new ArgumentException("Codifica valore esadecimale: argomenti da convertire non corretti!");
+        }
+
+        private void exeBtn_Click(object sender, EventArgs e)
+        {
+            if (ExecutingFlag == true)
+            {
+                ExecutingFlag = false;
+            }
+            else
+            {
+                statusText.Text = "Lettura file in corso...\r\n";
+                try
+                {
+                    StreamReader sr = new StreamReader(fileName.Text);
+                    if (readFile(sr))
+                    {
+                        reportProgress("File correttamente letto!\r\n", 100);
+                        writeWork.RunWorkerAsync();
+                    }
+                    else
+                    {
+                        System.Windows.Forms.MessageBox.Show("Errore lettura file: formato file non valido!", "Errore", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        StatusLabel.Text = "Pronto";
+                    }
+                }
+                catch (System.Exception ex)
+                {
+                    System.Windows.Forms.MessageBox.Show("Errore avvio: " + ex.Message, "Errore", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    StatusLabel.Text = "Pronto";
+                }
+            }
+        }
+
+        private void statusText_TextChanged(object sender, EventArgs e)
+        {
+        }
+
+        void reportProgress(string text, int percent)
+        {
+            statusText.Text = text + statusText.Text;
+            StatusProgress.Value = percent;
+        }
+    }
+}
