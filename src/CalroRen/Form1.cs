@@ -63,11 +63,42 @@ namespace CalroRen
             }
         }
 
+        void Form1_DragEnter(object sender, DragEventArgs e)
+        {
+            if (e.Data.GetDataPresent(DataFormats.FileDrop))
+            {
+                e.Effect = DragDropEffects.Copy;
+            }
+            else
+            {
+                e.Effect = DragDropEffects.None;
+            }
+        }
+
         void Form1_Load(object sender, EventArgs e)
         {
             connectionPortRefresher_Tick(this, null);
             ExecutingFlag = false;
             buffer = Queue.Synchronized(new Queue());
+        }
+
+        void connectionPortRefresher_Tick(object sender, EventArgs e)
+        {
+            string[] ports = SerialPort.GetPortNames();
+            for (int i = AvailablePorts.Items.Count - 1; i >= 0; i--)
+            {
+                if (!ports.Contains(AvailablePorts.Items[i].ToString()))
+                {
+                    AvailablePorts.Items.RemoveAt(i);
+                }
+            }
+            foreach (string port in ports)
+            {
+                if (!AvailablePorts.Items.Contains(port))
+                {
+                    AvailablePorts.Items.Add(port);
+                }
+            }
         }
 
         private void AvailablePorts_SelectedIndexChanged(object sender, EventArgs e)
@@ -310,6 +341,58 @@ namespace CalroRen
             throw new ArgumentException("Codifica valore esadecimale: argomenti da convertire non corretti!");
         }
 
+        unsafe bool readFile(StreamReader sr)
+        {
+            List<byte[]> records = new List<byte[]>();
+            try
+            {
+                string line;
+                while ((line = sr.ReadLine()) != null)
+                {
+                    if (line == "")
+                    {
+                        continue;
+                    }
+                    if (line.Length < 4 || line[0] != 'S')
+                    {
+                        return false;
+                    }
+                    byte[] ascii = System.Text.Encoding.ASCII.GetBytes(line);
+                    fixed (byte* chars = ascii)
+                    {
+                        sbyte* xline = (sbyte*)chars;
+                        uint count = xvalueToInt(xline + 2, 2);
+                        if (line.Length != 4 + count * 2)
+                        {
+                            return false;
+                        }
+                        // { tipo, conteggio, indirizzo, dati, checksum }
+                        byte[] record = new byte[count + 2];
+                        record[0] = (byte)xvalueToInt(xline + 1, 1);
+                        record[1] = (byte)count;
+                        uint sum = count;
+                        for (int i = 0; i < count; i++)
+                        {
+                            record[i + 2] = (byte)xvalueToInt(xline + 4 + i * 2, 2);
+                            sum += record[i + 2];
+                        }
+                        // il checksum e' il complemento a uno della somma: con esso la somma vale 0xFF
+                        if ((byte)sum != 0xFF)
+                        {
+                            return false;
+                        }
+                        records.Add(record);
+                    }
+                }
+            }
+            finally
+            {
+                sr.Close();
+            }
+            fileData = records.ToArray();
+            return fileData.Length > 0;
+        }
+
         private void exeBtn_Click(object sender, EventArgs e)
         {
             if (ExecutingFlag == true)
@@ -338,6 +421,50 @@ namespace CalroRen
                     System.Windows.Forms.MessageBox.Show("Errore avvio: " + ex.Message, "Errore", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     StatusLabel.Text = "Pronto";
                 }
+            }
+        }
+
+        void writeWork_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
+        {
+            byte[] ok = new byte[] { 0x4F, 0x4B };
+            ExecutingFlag = true;
+            SerialPortCommTmp = SerialPortComm;
+            try
+            {
+                SerialPortCommTmp.Open();
+                // cancellazione: la centralina risponde OK, poi un byte a cancellazione finita
+                if (!SendAndExpect(new byte[] { 0x45 }, ok, true))
+                {
+                    return;
+                }
+                if (!AttesaConTimeout(1, 30))
+                {
+                    System.Windows.Forms.MessageBox.Show(ExecutingFlag ? "Errore di comunicazione: cancellazione non terminata" : "Interrotto!", "Errore", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
+                buffer.Dequeue();
+                expected_buffer = null;
+                enableStoring = false;
+                for (int i = 0; i < fileData.Length; i++)
+                {
+                    if (!SendAndExpect(fileData[i], ok, false))
+                    {
+                        return;
+                    }
+                    int percent = (i + 1) * 100 / fileData.Length;
+                    Invoke((MethodInvoker)delegate { StatusProgress.Value = percent; });
+                }
+                Invoke((MethodInvoker)delegate { reportProgress("Scrittura centralina completata!\r\n", 100); });
+            }
+            catch (Exception ex)
+            {
+                System.Windows.Forms.MessageBox.Show("Errore scrittura: " + ex.Message, "Errore", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            finally
+            {
+                SerialPortCommTmp.Close();
+                ExecutingFlag = false;
+                Invoke((MethodInvoker)delegate { StatusLabel.Text = "Pronto"; });
             }
         }
 
