@@ -366,7 +366,7 @@ namespace CalroRen
                         {
                             return false;
                         }
-                        // { tipo, conteggio, indirizzo, dati, checksum }
+                        // { type, count, address, data, checksum }
                         byte[] record = new byte[count + 2];
                         record[0] = (byte)xvalueToInt(xline + 1, 1);
                         record[1] = (byte)count;
@@ -376,7 +376,7 @@ namespace CalroRen
                             record[i + 2] = (byte)xvalueToInt(xline + 4 + i * 2, 2);
                             sum += record[i + 2];
                         }
-                        // il checksum e' il complemento a uno della somma: con esso la somma vale 0xFF
+                        // The checksum is the ones' complement of the sum, so with it the sum's low byte is 0xFF
                         if ((byte)sum != 0xFF)
                         {
                             return false;
@@ -432,7 +432,7 @@ namespace CalroRen
             try
             {
                 SerialPortCommTmp.Open();
-                // cancellazione: la centralina risponde OK, poi un byte a cancellazione finita
+                // Erase: the ECU answers OK, then sends one byte when it is done
                 if (!SendAndExpect(new byte[] { 0x45 }, ok, true))
                 {
                     return;
