@@ -215,7 +215,7 @@ namespace CalroRen
                         break;
                     }
                     int i = (int)(timeout_length - timeCheck);
-                    StatusLabel.Text = ("Attesa centralina in corso: " + i.ToString() + " secondi");
+                    Invoke((MethodInvoker)delegate { StatusLabel.Text = ("Attesa centralina in corso: " + i.ToString() + " secondi"); });
                     count = (uint)buffer.Count;
                     if (count >= bytes_num)
                     {

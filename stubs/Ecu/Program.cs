@@ -1,11 +1,12 @@
 // Stand-in for the ECU (the "centralina"), a device that can't be had here. It reads CalroRen's bytes on
 // standard input and answers on standard output; socat makes it a serial device (see README.md).
-// Protocol: 'E' (0x45) -> "OK", erase, then 0x00; a record { type, count, count bytes } with a right checksum
-// -> its data stored at its address, then "OK"; a wrong checksum gets no answer.
+// Protocol: 'E' (0x45) -> "OK", erase (it takes a second), then 0x00; a record { type, count, count bytes } with a
+// right checksum -> its data stored at its address, then "OK"; a wrong checksum gets no answer.
 // After each end record (S7, S8, S9) it writes its image to the file named on its command line.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 
 namespace Ecu
 {
@@ -40,6 +41,7 @@ namespace Ecu
                 {
                     Answer(0x4F, 0x4B);
                     memory.Clear();
+                    Thread.Sleep(1000);
                     Answer(0x00);
                     continue;
                 }

@@ -11,11 +11,13 @@ using Xunit;
 
 namespace CalroRen.Tests
 {
-    // The real Form1, shown under Xvfb; it only lets a test drag onto it, dropping as Windows does when the effect allows it.
+    // The real Form1, shown under Xvfb; it only lets a test drag onto it, dropping as Windows does when the effect allows it,
+    // and, as on Windows under a debugger, makes a control touched from another thread throw.
     public class TestForm : Form1
     {
         public TestForm()
         {
+            CheckForIllegalCrossThreadCalls = true;
             Show();
             Form1Tests.Pump(() => false, 0.3);
         }
