@@ -320,22 +320,18 @@ namespace CalroRen
 
         unsafe uint xvalueToInt(sbyte* xvalue, ushort len)
         {
-            if (xvalue != (void*)null && len != 0)
+            if (xvalue != null && len != 0)
             {
                 int i = 0;
-                int len2 = (ushort)len;
                 uint result = 0u;
-                if (i < len2)
+                int shift = len * 4 - 4;
+                do
                 {
-                    int num2 = len2 * 4 - 4;
-                    do
-                    {
-                        result |= (uint)(xcharToInt(*(sbyte*)(i + xvalue)) << num2);
-                        i++;
-                        num2 = num2 - 4;
-                    }
-                    while (i < len2);
+                    result |= (uint)(xcharToInt(xvalue[i]) << shift);
+                    i++;
+                    shift = shift - 4;
                 }
+                while (i < len);
                 return result;
             }
             throw new ArgumentException("Codifica valore esadecimale: argomenti da convertire non corretti!");
