@@ -41,7 +41,6 @@ namespace CalroRen
         {
             string[] files = null;
             string file = null;
-            Exception ex = null;
 
             try
             {
@@ -56,9 +55,8 @@ namespace CalroRen
                 }
                 Activate();
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                ex = ex1;
                 System.Windows.Forms.MessageBox.Show("Errore trascinamento: " + ex.Message, "Errore", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
