@@ -195,7 +195,7 @@ namespace CalroRen
 
         bool AttesaConTimeout(uint bytes_num, double timeout_length)
         {
-            DateTime tempo1 = DateTime.Now;
+            DateTime lastByteTime = DateTime.Now;
             uint count_old = (uint)buffer.Count;
             uint count = (uint)buffer.Count;
             if (count < bytes_num)
@@ -205,15 +205,15 @@ namespace CalroRen
                     if (count > count_old)
                     {
                         count_old = count;
-                        tempo1 = DateTime.Now;
+                        lastByteTime = DateTime.Now;
                     }
-                    double timeCheck = (DateTime.Now - tempo1).TotalSeconds;
+                    double timeCheck = (DateTime.Now - lastByteTime).TotalSeconds;
                     if (timeCheck > timeout_length || !ExecutingFlag)
                     {
                         break;
                     }
-                    int i = (int)(timeout_length - timeCheck);
-                    Invoke((MethodInvoker)delegate { StatusLabel.Text = ("Attesa centralina in corso: " + i.ToString() + " secondi"); });
+                    int secondsLeft = (int)(timeout_length - timeCheck);
+                    Invoke((MethodInvoker)delegate { StatusLabel.Text = "Attesa centralina in corso: " + secondsLeft.ToString() + " secondi"; });
                     count = (uint)buffer.Count;
                     if (count >= bytes_num)
                     {
@@ -234,9 +234,7 @@ namespace CalroRen
 
         bool SendAndExpect(byte[] dataToSend, byte[] dataToExpect, bool store)
         {
-            uint tT;
-            DateTime timeOfComparison;
-            tT = 0u;
+            uint attempts = 0u;
             expected_buffer = dataToExpect;
             enableStoring = store;
             while (true)
@@ -248,7 +246,7 @@ namespace CalroRen
                     enableStoring = false;
                     return false;
                 }
-                timeOfComparison = DateTime.Now;
+                DateTime timeOfComparison = DateTime.Now;
                 bool received = expected_buffer_idx >= expected_buffer.Length;
                 while (!received)
                 {
@@ -268,8 +266,8 @@ namespace CalroRen
                     }
                     return true;
                 }
-                tT++;
-                if (tT >= 20)
+                attempts++;
+                if (attempts >= 20)
                 {
                     break;
                 }
