@@ -288,12 +288,9 @@ namespace CalroRen
 
         void SerialPortComm_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            if (SerialPortCommTmp.BytesToRead > 0)
+            while (SerialPortCommTmp.BytesToRead > 0)
             {
-                while (SerialPortCommTmp.BytesToRead > 0)
-                {
-                    byte_received((byte)SerialPortCommTmp.ReadByte());
-                }
+                byte_received((byte)SerialPortCommTmp.ReadByte());
             }
         }
 
