@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Data;
 using System.Windows.Forms;
 using System.Collections;
